@@ -13,6 +13,7 @@ using Aldavo.Labs.Beehive.QueenBee.InternalBee;
 using Aldavo.Labs.Beehive.QueenBee.Interfaces;
 using Aldavo.Labs.Beehive.QueenBee.Logger;
 using Aldavo.Labs.Beehive.QueenBee.Services;
+using Aldavo.Labs.Beehive.QueenBee.WorkerBees;
 using Serilog;
 using Serilog.Extensions.Hosting;
 // ReSharper disable RedundantArgumentDefaultValue
@@ -131,7 +132,7 @@ namespace Aldavo.Labs.Beehive.QueenBee
                 
                 // Register Metrics Sender only on Non-dev
                 if (!BeehiveCurrentRun.IsDevelopment)
-                    collection.AddWorkerBee<MetricsSenderBee>();
+                    collection.AddWorkerBee<MetricsBee>();
                 
                 // Register CommandPrompt only in non-service
                 if (!BeehiveCurrentRun.IsService)

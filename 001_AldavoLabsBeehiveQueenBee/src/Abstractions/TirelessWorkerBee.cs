@@ -1,4 +1,5 @@
 using Microsoft.Extensions.Hosting;
+using Aldavo.Labs.Beehive.ApiaryEntities.Entities;
 using Aldavo.Labs.Beehive.QueenBee.Interfaces;
 using Aldavo.Labs.Beehive.QueenBee.Logger;
 

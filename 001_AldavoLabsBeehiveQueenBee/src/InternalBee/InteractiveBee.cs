@@ -7,12 +7,11 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Aldavo.Labs.Beehive.ApiaryEntities;
 using Aldavo.Labs.Beehive.ApiaryEntities.Entities;
-using Aldavo.Labs.Beehive.GroundControl.Attributes;
-using Aldavo.Labs.Beehive.GroundControl.Models;
 using Aldavo.Labs.Beehive.GroundControl.Repositories;
 using Aldavo.Labs.Beehive.GroundControl.Services;
 using Aldavo.Labs.Beehive.QueenBee.Abstractions;
 using Aldavo.Labs.Beehive.QueenBee.Attributes;
+using Aldavo.Labs.Beehive.QueenBee.Core.Models;
 using Aldavo.Labs.Beehive.QueenBee.Enums;
 using Aldavo.Labs.Beehive.QueenBee.Helpers;
 using Aldavo.Labs.Beehive.QueenBee.Interfaces;
@@ -95,6 +94,7 @@ public class InteractiveBee : WorkerBee
 
         await (mode switch
         {
+            InteractiveMode.EnqueuingBeeTask  => EnqueueBeeTaskAsync(),
             InteractiveMode.RunBeeTask        => RunBeeTaskAsync(),
             InteractiveMode.ConfigureBeeTask  => ConfigureBeeTaskAsync(),
             InteractiveMode.ReconfigureBeeTask => ReconfigureBeeTaskAsync(),
@@ -151,6 +151,30 @@ public class InteractiveBee : WorkerBee
 
         Console.WriteLine();
         Console.WriteLine($"Task exited with code {result.ExitState}. Silencing the TaskLogger to reduce verbosity");
+    }
+
+    /// <summary>
+    /// Queues one saved setup to run as soon as possible on the first available WorkerBee. Returns
+    /// quietly when the operator backs out of any selection step.
+    /// </summary>
+    private async Task EnqueueBeeTaskAsync()
+    {
+        await using var scope   = ServiceProvider.CreateAsyncScope();
+        var             manager = scope.ServiceProvider.GetRequiredService<BeehiveQueueManager>();
+
+        var plan = await GetTaskEnqueueingPlanAsync(scope.ServiceProvider);
+        if (plan is null)
+        {
+            return;
+        }
+
+        var (_, enqueueingPlan) = plan.Value;
+        enqueueingPlan.RunAsSoonAsPossible = true;
+
+        var enqueuedInstructions = await manager.TryEnqueueAsync(enqueueingPlan);
+        Console.WriteLine(enqueuedInstructions is null
+            ? "Plan could not be enqueued"
+            : $"Enqueued Plan {enqueueingPlan} for next run at {enqueuedInstructions.RequestedExecutionDate} [UTC]");
     }
 
     private async Task ConfigureBeeTaskAsync()

@@ -30,43 +30,8 @@ public class MetricsBee : TirelessWorkerBee
 
     protected override async Task OnTickAsync(CancellationToken cancellationToken = default)
     {
-        BeehiveMetric metric = await MetricsHelper.GetProcessMetricAsync(cancellationToken);
-        metric.BeehiveId = BeehiveId;
-        // The metric time and the heartbeat time are read separately from the synchronized clock,
-        // so they can differ slightly.
-        metric.DateTime  = SynchronizedClock.UtcNow;
-        
-        // Get Database connection
-        ApiaryContext dbContext = BeehiveEnvironment.Database.CreateConnection();
-
-        // The context is created per tick and disposed in finally, even when the save or the
-        // lookup throws or is cancelled.
-        try
-        {
-            // Save the metric inside the Database
-            await dbContext.Metrics.AddAsync(metric, cancellationToken);
-
-            // Update Beehive LastHeartBeat
-            ApiaryEntities.Entities.Beehive? beehive = await dbContext.Beehives
-                                                              .FirstOrDefaultAsync(b => b.Id == BeehiveId, cancellationToken);
-
-            // If the Beehive is null, it was deleted by an external source
-            if (beehive is not null)
-            {
-                // The added metric is still pending in the context, so it is stored even when the
-                // beehive row no longer exists.
-                beehive.LastHeartBeat = SynchronizedClock.UtcNow;
-                // Any save here also writes the pending metric, so the later save has nothing left
-                // to write in this branch.
-                await dbContext.SaveChangesAsync(cancellationToken);
-            }
-
-            // Save Changed to the database
-            await dbContext.SaveChangesAsync(cancellationToken);
-        }
-        finally
-        {
-            await dbContext.DisposeAsync();
-        }
+        // The heartbeat and the metrics go to GroundControl, which stores them for this instance
+        await GroundControlConnector.SendHeartBeatAsync();
+        await GroundControlConnector.SendMetricsAsync();
     }
 }

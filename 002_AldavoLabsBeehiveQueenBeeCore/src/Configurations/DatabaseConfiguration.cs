@@ -12,6 +12,12 @@ public class DatabaseConfiguration
     public const string UserId = "beehive_user";
     public const string Password = "<password>";
 
+    /// <summary>
+    /// Environment variable that replaces the connection string below when it is present; an empty
+    /// value means that there is no SQL Server
+    /// </summary>
+    public const string ConnectionStringSetting = "BEEHIVE_APIARY_CONNECTION_STRING";
+
     #region Sql Server Configuraton Strings
 
   /// <summary>
@@ -21,6 +27,9 @@ public class DatabaseConfiguration
   {
     get
     {
+      if (Environment.GetEnvironmentVariable(ConnectionStringSetting) is { } setting)
+        return setting;
+
       // SqlPassword authentication uses the UserID and Password given here, not Windows
       // credentials.
       SqlConnectionStringBuilder connectionStringBuilder = new()

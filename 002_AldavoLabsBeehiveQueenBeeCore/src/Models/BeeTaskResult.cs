@@ -9,7 +9,7 @@ public class BeeTaskResult
 {
   /// <summary>
   /// Private so a result can only come from Success or Error, which always pair Completed with no
-  /// exception and Faulted with one.
+  /// exception and Error with one.
   /// </summary>
   private BeeTaskResult(InstructionsState exitState, Exception? exception)
   {
@@ -39,5 +39,5 @@ public class BeeTaskResult
   /// <para>Generate a Task Result with a default error</para>
   /// </summary>
   public static BeeTaskResult Error(Exception exception)
-    => new(InstructionsState.Faulted, exception);
+    => new(InstructionsState.Error, exception);
 }

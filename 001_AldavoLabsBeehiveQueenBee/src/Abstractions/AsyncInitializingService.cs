@@ -1,7 +1,7 @@
-using Aldavo.Labs.Beehive.QueenBee.Core.Logger;
+using Aldavo.Labs.Beehive.QueenBee.Logger;
 using Serilog;
 
-namespace Aldavo.Labs.Beehive.QueenBee.Core.Abstractions;
+namespace Aldavo.Labs.Beehive.QueenBee.Abstractions;
 
 public abstract class AsyncInitializingService
 {
