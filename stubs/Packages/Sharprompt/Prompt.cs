@@ -26,9 +26,8 @@ public static class Prompt
         while (true)
         {
             var answer = Ask($"{message} {hint}").Trim().ToLowerInvariant();
-            if (answer.Length == 0 && defaultValue.HasValue) return Done(defaultValue.Value);
-            if (answer is "y" or "yes") return Done(true);
-            if (answer is "n" or "no") return Done(false);
+            bool? value = answer.Length == 0 ? defaultValue : answer is "y" or "yes" ? true : answer is "n" or "no" ? false : null;
+            if (value.HasValue) return Done(value.Value, value.Value ? "Yes" : "No");
         }
     }
 
