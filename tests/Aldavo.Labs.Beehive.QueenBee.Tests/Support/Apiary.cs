@@ -37,14 +37,20 @@ public sealed class Apiary : IDisposable
     /// <summary>
     /// Store Instructions of the example's HarvestTask
     /// </summary>
-    public async Task<Instructions> AddHarvestAsync(string executionParams, InstructionsPriority priority = InstructionsPriority.Normal)
+    public Task<Instructions> AddHarvestAsync(string executionParams, InstructionsPriority priority = InstructionsPriority.Normal)
+        => AddInstructionsAsync(ExampleAssembly, HarvestTask, executionParams, priority);
+
+    /// <summary>
+    /// Store Instructions of a task, with the Beehive row of its assembly
+    /// </summary>
+    public async Task<Instructions> AddInstructionsAsync(string assembly, string source, string executionParams, InstructionsPriority priority = InstructionsPriority.Normal)
     {
         await using var context = Context();
-        if (!await context.Beehives.AnyAsync(b => b.Assembly == ExampleAssembly))
-            context.Beehives.Add(new ApiaryEntities.Entities.Beehive { Assembly = ExampleAssembly });
+        if (!await context.Beehives.AnyAsync(b => b.Assembly == assembly))
+            context.Beehives.Add(new ApiaryEntities.Entities.Beehive { Assembly = assembly });
         var instructions = new Instructions
         {
-            Id = Guid.NewGuid(), Assembly = ExampleAssembly, Source = HarvestTask, Name = $"Harvest {Guid.NewGuid():N}",
+            Id = Guid.NewGuid(), Assembly = assembly, Source = source, Name = $"Task {Guid.NewGuid():N}",
             Priority = priority, Enabled = true, MaxConcurrency = 1, ExecutionParams = executionParams,
             FirstExecutionDate = DateTime.UtcNow.Date, Frequency = TimeSpan.FromHours(1)
         };
@@ -56,17 +62,17 @@ public sealed class Apiary : IDisposable
     /// <summary>
     /// Queue a run of the Instructions, due now
     /// </summary>
-    public async Task<Guid> EnqueueAsync(Instructions instructions)
+    public async Task<EnqueuedInstructions> EnqueueAsync(Instructions instructions, bool cliReserved = false)
     {
         await using var context = Context();
         var element = new EnqueuedInstructions
         {
             InstructionsId = instructions.Id, ExecutionParams = instructions.ExecutionParams,
-            IsManualRun = true, RequestedExecutionDate = DateTime.UtcNow
+            IsManualRun = true, IsCliReservedRun = cliReserved, RequestedExecutionDate = DateTime.UtcNow
         };
         context.EnqueuedInstructions.Add(element);
         await context.SaveChangesAsync();
-        return element.Id;
+        return element;
     }
 
     /// <summary>
