@@ -44,6 +44,21 @@ public class HostedBeesTests : IClassFixture<HostedBeesTests.Beehive>
     }
 
     [Fact]
+    public async Task BeeTask_ThatFails_EndsInError_AndItsFatalEventReachesTeams()
+    {
+        using var webhook = new TeamsWebhook();
+        var (plan, bee) = await _beehive.PlanAsync("{\"Content\":\"honey\",\"Fail\":true}");
+
+        var result = await bee.ExecutePlanAsync(plan);
+
+        Assert.Equal(InstructionsState.Error, result.ExitState);
+        Assert.Equal("The probe failed", result.Exception!.Message);
+        var sections = (await webhook.ReceiveCardAsync())["sections"]!;
+        Assert.Equal(new[] { $"\"{typeof(ProbeTask).FullName}\"", "\"[ Runner ]\"" }, sections[0]!["facts"]!.Select(f => f["value"]!.ToString()));
+        Assert.Equal("The probe failed", sections[1]!["facts"]![0]!["value"]!.ToString());
+    }
+
+    [Fact]
     public async Task WorkerBee_RefusesAPlanItIsAlreadyRunning()
     {
         var (plan, bee) = await _beehive.PlanAsync("{\"Content\":\"wax\",\"DelaySeconds\":3}");
@@ -142,6 +157,8 @@ public class ProbeParams
     [Required] public string? Content { get; set; }
 
     public int DelaySeconds { get; set; }
+
+    public bool Fail { get; set; }
 }
 
 [TaskFor(typeof(ProbeWorkerBee))]
@@ -153,6 +170,9 @@ public class ProbeTask : BeeTask<ProbeParams>
 
     protected override async Task RunAsync(CancellationToken cancellationToken = default)
     {
+        if (Params.Fail)
+            throw new InvalidOperationException("The probe failed");
+
         using var phase = CreatePhaseLogger("Probe");
         using (var child = phase.ForPhase("Child"))
         {

@@ -1,6 +1,4 @@
 using System.ComponentModel.DataAnnotations;
-using System.Net;
-using System.Net.Sockets;
 using Aldavo.Labs.Beehive.QueenBee.Interfaces;
 using Aldavo.Labs.Beehive.QueenBee.Logger;
 using Aldavo.Labs.Beehive.QueenBee.Logger.Sinks;
@@ -85,47 +83,32 @@ public class LoggingTests
     [Fact]
     public async Task MicrosoftTeamsSink_PostsACardPerBatch_FromItsWorstLevel_WithASectionPerEventAndNestedException()
     {
-        var port = FreePort();
-        using var listener = new HttpListener();
-        listener.Prefixes.Add($"http://localhost:{port}/");
-        listener.Start();
-        Environment.SetEnvironmentVariable("BEEHIVE_TEAMS_WEBHOOK", $"http://localhost:{port}/");
-        try
-        {
-            var validation = new ValidationException(new ValidationResult("Hives is out of range", new[] { "Hives" }), null, 0);
-            var deep = Enumerable.Range(0, 12).Aggregate(new Exception("level 12"), (inner, level) => new Exception($"level {11 - level}", inner));
-            var critical = await PostAsync(listener,
-                Event(LogEventLevel.Warning, "A warning", null, ("Assembly", "Beehive.Tests"), ("SourceContext", "Bees"), ("Phase", "[ Harvest ]")),
-                Event(LogEventLevel.Fatal, "Run failed", new Exception("Run failed", validation)),
-                Event(LogEventLevel.Fatal, "Deep", deep));
-            var warning = await PostAsync(listener, Event(LogEventLevel.Warning, "A warning", null));
-            var good = await PostAsync(listener, Event(LogEventLevel.Information, "News", null));
+        using var webhook = new TeamsWebhook();
+        var validation = new ValidationException(new ValidationResult("Hives is out of range", new[] { "Hives" }), null, 0);
+        var deep = Enumerable.Range(0, 12).Aggregate(new Exception("level 12"), (inner, level) => new Exception($"level {11 - level}", inner));
+        var critical = await PostAsync(webhook,
+            Event(LogEventLevel.Warning, "A warning", null, ("Assembly", "Beehive.Tests"), ("SourceContext", "Bees"), ("Phase", "[ Harvest ]")),
+            Event(LogEventLevel.Fatal, "Run failed", new Exception("Run failed", validation)),
+            Event(LogEventLevel.Fatal, "Deep", deep));
+        var warning = await PostAsync(webhook, Event(LogEventLevel.Warning, "A warning", null));
+        var good = await PostAsync(webhook, Event(LogEventLevel.Information, "News", null));
 
-            Assert.Equal("\"Beehive.Tests\": Hey, you must look at it!", critical["summary"]!.ToString());
-            Assert.Equal("Warnings from UnknownAssembly", warning["summary"]!.ToString());
-            Assert.Equal("Messages from UnknownAssembly", good["summary"]!.ToString());
+        Assert.Equal("\"Beehive.Tests\": Hey, you must look at it!", critical["summary"]!.ToString());
+        Assert.Equal("Warnings from UnknownAssembly", warning["summary"]!.ToString());
+        Assert.Equal("Messages from UnknownAssembly", good["summary"]!.ToString());
 
-            var sections = critical["sections"]!.ToArray();
-            Assert.Equal(1 + 1 + 2 + 1 + 10, sections.Length);
-            Assert.Equal(new[] { "SourceContext", "Phase" }, sections[0]["facts"]!.Select(f => f["name"]!.ToString()));
-            Assert.Equal("Nested Exception #2", sections[3]["activityTitle"]!.ToString());
-            Assert.Equal(new[] { "Hives is out of range", "Hives" }, sections[3]["facts"]!.Skip(1).Select(f => f["value"]!.ToString()));
-            Assert.Equal("Nested Exception #10", sections[^1]["activityTitle"]!.ToString());
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("BEEHIVE_TEAMS_WEBHOOK", null);
-        }
+        var sections = critical["sections"]!.ToArray();
+        Assert.Equal(1 + 1 + 2 + 1 + 10, sections.Length);
+        Assert.Equal(new[] { "SourceContext", "Phase" }, sections[0]["facts"]!.Select(f => f["name"]!.ToString()));
+        Assert.Equal("Nested Exception #2", sections[3]["activityTitle"]!.ToString());
+        Assert.Equal(new[] { "Hives is out of range", "Hives" }, sections[3]["facts"]!.Skip(1).Select(f => f["value"]!.ToString()));
+        Assert.Equal("Nested Exception #10", sections[^1]["activityTitle"]!.ToString());
     }
 
-    private static async Task<JObject> PostAsync(HttpListener listener, params LogEvent[] batch)
+    private static async Task<JObject> PostAsync(TeamsWebhook webhook, params LogEvent[] batch)
     {
-        var received = listener.GetContextAsync();
         var emitted = new MicrosoftTeamsSink().EmitBatchAsync(batch);
-        var context = await received;
-        using var reader = new StreamReader(context.Request.InputStream);
-        var card = JObject.Parse(await reader.ReadToEndAsync());
-        context.Response.Close();
+        var card = await webhook.ReceiveCardAsync();
         await emitted;
         return card;
     }
@@ -133,13 +116,6 @@ public class LoggingTests
     private static LogEvent Event(LogEventLevel level, string message, Exception? exception, params (string Name, string Value)[] properties)
         => new(DateTimeOffset.Now, level, exception, new MessageTemplateParser().Parse(message),
                properties.Select(p => new LogEventProperty(p.Name, new ScalarValue(p.Value))));
-
-    private static int FreePort()
-    {
-        using var socket = new TcpListener(IPAddress.Loopback, 0);
-        socket.Start();
-        return ((IPEndPoint)socket.LocalEndpoint).Port;
-    }
 
     private ILogger Logger() => new LoggerConfiguration().MinimumLevel.Verbose().WriteTo.Sink(_sink).CreateLogger();
 

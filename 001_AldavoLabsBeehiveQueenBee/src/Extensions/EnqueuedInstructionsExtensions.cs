@@ -8,7 +8,7 @@ namespace Aldavo.Labs.Beehive.QueenBee.Extensions;
 /// <summary>
 /// Extensions of <see cref="EnqueuedInstructions"/>
 /// </summary>
-public static class EnqueuedInstructionsExtensions
+internal static class EnqueuedInstructionsExtensions
 {
     /// <summary>
     /// Read the execution params of the queue element

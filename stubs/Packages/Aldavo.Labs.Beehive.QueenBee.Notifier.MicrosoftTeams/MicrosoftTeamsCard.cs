@@ -1,7 +1,8 @@
 // Stand-in for the maker's Aldavo.Labs.Beehive.QueenBee.Notifier.MicrosoftTeams package, which no
 // registry here serves: a Microsoft Teams message card, posted as JSON to the incoming webhook
 // whose address is in the BEEHIVE_TEAMS_WEBHOOK setting (nothing is posted when it is unset).
-using System.Net.Http.Json;
+using System.Text;
+using System.Text.Json;
 using System.Text.Json.Serialization;
 using Aldavo.Labs.Beehive.QueenBee.Notifier.MicrosoftTeams.Enums;
 
@@ -83,7 +84,8 @@ namespace Aldavo.Labs.Beehive.QueenBee.Notifier.MicrosoftTeams.Models
         {
             var webhook = Environment.GetEnvironmentVariable(WebhookSetting);
             if (string.IsNullOrEmpty(webhook)) return;
-            using var response = await HttpClient.PostAsJsonAsync(webhook, this);
+            using var content = new StringContent(JsonSerializer.Serialize(this), Encoding.UTF8, "application/json");
+            using var response = await HttpClient.PostAsync(webhook, content);
             response.EnsureSuccessStatusCode();
         }
     }
