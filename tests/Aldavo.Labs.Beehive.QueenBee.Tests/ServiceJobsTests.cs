@@ -32,6 +32,7 @@ public class ServiceJobsTests : IDisposable
         Assert.Equal(QueueState.Completed, report.EnqueuedInstructions.State);
         Assert.Equal(AssignmentState.Accepted, report.EnqueuedInstructions.Assignments.Single().State);
         await _apiary.WaitForAsync(c => c.BeehiveInstanceMetrics.AnyAsync(m => m.ConnectionId == instance.ConnectionId && m.FreePhysicalMemory > 0));
+        await _apiary.WaitForAsync(c => c.BeehiveInstances.AnyAsync(i => i.ConnectionId == instance.ConnectionId && i.LastHeartBeat > instance.LastHeartBeat));
 
         hub.Kill();
         await hub.WaitForExitAsync();
