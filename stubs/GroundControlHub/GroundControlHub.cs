@@ -25,8 +25,8 @@ public class GroundControlHub : Microsoft.AspNetCore.SignalR.Hub
     public override async Task OnConnectedAsync()
     {
         var assembly = Context.GetHttpContext()?.Request.Query[GroundControlHubQueryNames.Assembly].ToString();
-        if (!string.IsNullOrEmpty(assembly) && !await _context.Beehives.AnyAsync(b => b.Assembly == assembly))
-            _context.Beehives.Add(new ApiaryEntities.Entities.Beehive { Assembly = assembly });
+        if (!string.IsNullOrEmpty(assembly))
+            await _context.Database.ExecuteSqlInterpolatedAsync($"INSERT OR IGNORE INTO Beehives (Assembly) VALUES ({assembly})");
         _context.BeehiveInstances.Add(new BeehiveInstance { ConnectionId = Context.ConnectionId, State = BeehiveInstanceState.Connected, LastHeartBeat = DateTime.UtcNow });
         await _context.SaveChangesAsync();
         _logger.LogInformation("Instance {ConnectionId} of {Assembly} connected", Context.ConnectionId, assembly);

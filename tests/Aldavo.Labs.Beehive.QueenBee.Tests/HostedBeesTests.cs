@@ -112,6 +112,7 @@ public class HostedBeesTests : IClassFixture<HostedBeesTests.Beehive>
                 services.AddHostedService(provider => new Probe(provider, started));
             });
             Services = await started.Task.WaitAsync(TimeSpan.FromSeconds(60));
+            await Apiary.WaitForAsync(c => c.BeehiveInstances.AnyAsync(i => i.State == BeehiveInstanceState.Connected));
         }
 
         /// <summary>
