@@ -41,6 +41,9 @@ public class InteractiveJobsTests : IDisposable
     public async Task ReconfigureBeeTask_KeepsTheStoredParams_AndCloningAddsANewRow()
     {
         var original = await _apiary.AddHarvestAsync("{\"Hives\":4,\"KilosPerHive\":1.5}");
+        var lastExecution = new DateTime(2026, 1, 2, 3, 4, 5);
+        await using (var seed = _apiary.Context())
+            await seed.Instructions.ExecuteUpdateAsync(setters => setters.SetProperty(i => i.LastExecutionDate, lastExecution));
 
         var output = await _apiary.RunInteractiveAsync(new[] { "n", "4", "", "", "A description" }
             .Concat(Defaults.Skip(1)).Concat(new[] { "", "y", "y", "3", "y", "", "Harvest copy" })
@@ -51,6 +54,7 @@ public class InteractiveJobsTests : IDisposable
         var reconfigured = await context.Instructions.SingleAsync(i => i.Id == original.Id);
         Assert.Equal("A description", reconfigured.Description);
         Assert.Equal(original.ExecutionParams, reconfigured.ExecutionParams);
+        Assert.Equal(lastExecution, reconfigured.LastExecutionDate);
         var clone = await context.Instructions.SingleAsync(i => i.Id != original.Id);
         Assert.Equal("Harvest copy", clone.Name);
         Assert.Equal("A description", clone.Description);

@@ -19,8 +19,8 @@ public class BeehiveInstructionsRepository
         => _context.Instructions.AnyAsync(i => i.Id != instructions.Id && i.Assembly == instructions.Assembly && i.Name == instructions.Name);
 
     /// <summary>
-    /// Insert the Instructions, or update the stored row with the same Id; the Beehive row of its
-    /// assembly is added when there is none
+    /// Insert the Instructions, or update the stored row with the same Id but its last execution
+    /// date; the Beehive row of its assembly is added when there is none
     /// </summary>
     public async Task UpsertAsync(Instructions instructions)
     {
@@ -29,9 +29,15 @@ public class BeehiveInstructionsRepository
 
         var stored = await _context.Instructions.FirstOrDefaultAsync(i => i.Id == instructions.Id);
         if (stored is null)
+        {
             _context.Instructions.Add(instructions);
+        }
         else
+        {
+            // The last execution date is the stored one: configurations do not edit it
+            instructions.LastExecutionDate = stored.LastExecutionDate;
             _context.Entry(stored).CurrentValues.SetValues(instructions);
+        }
 
         await _context.SaveChangesAsync();
     }
