@@ -73,7 +73,7 @@ public class QueueDispatcher : BackgroundService
                   .FirstOrDefaultAsync();
 
     /// <summary>
-    /// A postponed element moves by the default postpone time; its priority is how many times it may be
+    /// <b>True</b> while the element has been postponed fewer times than its priority allows
     /// </summary>
     public static bool CouldBePostponed(EnqueuedInstructions element)
         => element.PostponedCount < (int)element.Instructions.Priority;

@@ -25,7 +25,7 @@ public static class Prompt
         var hint = defaultValue switch { true => "(Y/n)", false => "(y/N)", _ => "(y/n)" };
         while (true)
         {
-            var answer = Ask($"{message} {hint}").Trim().ToLowerInvariant();
+            var answer = Ask($"{message} {hint}").ToLowerInvariant();
             bool? value = answer.Length == 0 ? defaultValue : answer is "y" or "yes" ? true : answer is "n" or "no" ? false : null;
             if (value.HasValue) return Done(value.Value, value.Value ? "Yes" : "No");
         }
