@@ -229,8 +229,9 @@ public sealed class GroundControlConnector : AsyncInitializingService, IAsyncDis
     public async Task SendMetricsAsync()
     {
         var hardwareInfo = _serviceProvider.GetRequiredService<IHardwareInfo>();
-        // AvailablePhysical must be refreshed on every call, since it changes between samples.
+        // AvailablePhysical and the process' WorkingSet64 must be refreshed on every call, since they change between samples.
         hardwareInfo.RefreshMemoryStatus();
+        _currentProcess.Refresh();
         
         var messageToSend = new BeehiveInstanceMetricsMessage()
         {

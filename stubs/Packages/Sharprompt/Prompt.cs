@@ -108,7 +108,8 @@ public static class Prompt
     }
 
     /// <summary>
-    /// Ask for every public settable property of the model, its current value being the default
+    /// Ask for every public settable property of the model, its current value being the default and
+    /// its validation attributes checking the answer
     /// </summary>
     public static T Bind<T>(T model) where T : notnull
     {
@@ -117,11 +118,15 @@ public static class Prompt
             var name = property.GetCustomAttribute<DisplayAttribute>()?.GetName() ?? property.Name;
             var type = Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType;
             var current = property.GetValue(model);
+            var validators = property.GetCustomAttributes<ValidationAttribute>()
+                .Select(attribute => (Func<object?, ValidationResult?>)(value =>
+                    attribute.GetValidationResult(value, new ValidationContext(model) { MemberName = property.Name, DisplayName = name })))
+                .ToArray();
             object? value = type == typeof(bool)
                 ? Confirm(name, current as bool?)
                 : type.IsEnum
                     ? typeof(Prompt).GetMethod(nameof(Select), new[] { typeof(string), typeof(object) })!.MakeGenericMethod(type).Invoke(null, new[] { name, current })
-                    : typeof(Prompt).GetMethod(nameof(Input))!.MakeGenericMethod(property.PropertyType).Invoke(null, new object?[] { name, current, null, null });
+                    : typeof(Prompt).GetMethod(nameof(Input))!.MakeGenericMethod(property.PropertyType).Invoke(null, new object?[] { name, current, null, validators });
             property.SetValue(model, value);
         }
 
