@@ -1,9 +1,11 @@
 using System.Collections.Concurrent;
 using System.ComponentModel.DataAnnotations;
+using System.Diagnostics;
 using Aldavo.Labs.Beehive.ApiaryEntities.Enums;
 using Aldavo.Labs.Beehive.QueenBee.Abstractions;
 using Aldavo.Labs.Beehive.QueenBee.Attributes;
 using Aldavo.Labs.Beehive.QueenBee.Models;
+using Aldavo.Labs.Beehive.QueenBee.Services;
 using Aldavo.Labs.Beehive.QueenBee.Tests.Support;
 using Aldavo.Labs.Beehive.SqlServerStandIn;
 using Microsoft.EntityFrameworkCore;
@@ -59,13 +61,38 @@ public class HostedBeesTests : IClassFixture<HostedBeesTests.Beehive>
     }
 
     [Fact]
-    public async Task WorkerBee_RefusesAPlanItIsAlreadyRunning()
+    public async Task BeeTask_StartedWithoutGroundControl_StoresItsReportOnceConnected()
+    {
+        var (plan, bee) = await _beehive.PlanAsync("{\"Content\":\"late\",\"DelaySeconds\":25}");
+        var connector = _beehive.Services.GetRequiredService<GroundControlConnector>();
+        _beehive.Hub.Kill();
+        await _beehive.Hub.WaitForExitAsync();
+        while (connector.IsConnected)
+            await Task.Delay(100);
+
+        var run = bee.ExecutePlanAsync(plan);
+        await _beehive.Apiary.WaitForAsync(c => c.EnqueuedInstructions.AnyAsync(q => q.Id == plan.QueuedElement.Id && q.State == QueueState.Running));
+        _beehive.Hub = await _beehive.Apiary.StartHubAsync();
+
+        Assert.Equal(InstructionsState.Completed, (await run).ExitState);
+        await using var context = _beehive.Apiary.Context();
+        var report = await context.EnqueuedInstructionsReports.SingleAsync(r => r.QueuedElementId == plan.QueuedElement.Id);
+        Assert.Equal((connector.ConnectionId, InstructionsState.Completed), (report.ConnectionId, report.ExitState));
+    }
+
+    [Fact]
+    public async Task WorkerBee_RefusesAPlanItIsAlreadyRunning_AndTakesItAgainOnceItEnds()
     {
         var (plan, bee) = await _beehive.PlanAsync("{\"Content\":\"wax\",\"DelaySeconds\":3}");
 
         Assert.True(bee.TryToExecutePlan(plan));
         Assert.False(bee.TryToExecutePlan(new BeeTaskPlan(plan.Instructions, plan.QueuedElement)));
         Assert.Equal(1, bee.GetRunningTasksCount());
+
+        while (bee.GetRunningTasksCount() > 0)
+            await Task.Delay(100);
+        await Task.Delay(500);
+        Assert.True(bee.TryToExecutePlan(plan));
     }
 
     [Fact]
@@ -96,9 +123,11 @@ public class HostedBeesTests : IClassFixture<HostedBeesTests.Beehive>
 
         public IServiceProvider Services { get; private set; } = null!;
 
+        public Process Hub { get; set; } = null!;
+
         public async Task InitializeAsync()
         {
-            await Apiary.StartHubAsync();
+            Hub = await Apiary.StartHubAsync();
             Environment.SetEnvironmentVariable("BEEHIVE_APIARY_CONNECTION_STRING", string.Empty);
             Environment.SetEnvironmentVariable(SqliteApiary.FileSetting, Apiary.DatabaseFile);
             Console.SetIn(new StringReader("y"));

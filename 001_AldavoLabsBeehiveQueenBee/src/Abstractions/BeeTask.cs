@@ -351,8 +351,8 @@ public abstract partial class BeeTask<TParams> : IBeeTask where TParams : new()
             return;
         }
 
-        // A connection made after start is copied into the report, but no row was added at start
-        // in that case, so the FirstAsync below throws when it finds no row.
+        // A connection made after start is copied into the report; no row was added at start in
+        // that case, so the report is stored below when no row is found.
         if (
             string.IsNullOrEmpty(_report.ConnectionId)
             && _groundControlConnector.ConnectionId != null
@@ -372,10 +372,12 @@ public abstract partial class BeeTask<TParams> : IBeeTask where TParams : new()
 
         var report = await _apiaryContext.EnqueuedInstructionsReports
            .Include(r => r.EnqueuedInstructions)
-           .FirstAsync(
+           .FirstOrDefaultAsync(
                 r => r.QueuedElementId == _report.QueuedElementId &&
                      r.ConnectionId == _report.ConnectionId
             );
+        if (report is null)
+            await _apiaryContext.EnqueuedInstructionsReports.AddAsync(report = _report);
 
         report.EndsAt = DateTime.UtcNow;
         report.ExitState = result.ExitState;

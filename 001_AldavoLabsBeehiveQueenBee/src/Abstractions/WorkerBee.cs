@@ -203,18 +203,27 @@ public abstract class WorkerBee : BackgroundService, IWorkerBee
     public bool TryToExecutePlan(BeeTaskPlan taskPlan, CancellationToken cancellationToken = default)
     {
         // HashSet.Add returns false when an equal plan is already present, so duplicates are
-        // rejected by BeeTaskPlan equality.
-        if (!_runningPlans.Add(taskPlan))
+        // rejected by BeeTaskPlan equality. Plans finish on other threads, so both collections
+        // are only touched under the lock on _runningPlans.
+        lock (_runningPlans)
         {
-            return false;
+            if (!_runningPlans.Add(taskPlan))
+            {
+                return false;
+            }
         }
-        // ExecutePlanAsync runs synchronously up to its first await; if it finishes right away,
-        // its finally block calls CollectPlans before this entry is added, so a completed entry
-        // and its plan stay until a later collection.
-        _runningTasks.Add(new KeyValuePair<Task<BeeTaskResult>, BeeTaskPlan>(
-            ExecutePlanAsync(taskPlan, cancellationToken),
-            taskPlan)
-        );
+        // ExecutePlanAsync runs synchronously up to its first await, outside the lock. Its own
+        // finally block collects before its task is complete, so the continuation below collects
+        // this entry and its plan once the task has completed.
+        var task = ExecutePlanAsync(taskPlan, cancellationToken);
+        lock (_runningPlans)
+        {
+            _runningTasks.Add(new KeyValuePair<Task<BeeTaskResult>, BeeTaskPlan>(
+                task,
+                taskPlan)
+            );
+        }
+        task.ContinueWith(_ => CollectPlans(), TaskScheduler.Default);
         return true;
     }
     
@@ -258,7 +267,8 @@ public abstract class WorkerBee : BackgroundService, IWorkerBee
         finally
         {
             // Runs on every outcome so finished plans are released; this plan's own task is not
-            // complete yet inside this finally, so its entry is left for a later call.
+            // complete yet inside this finally, so its entry is left to the continuation that
+            // TryToExecutePlan attaches.
             CollectPlans();
         }
     }
@@ -268,18 +278,21 @@ public abstract class WorkerBee : BackgroundService, IWorkerBee
     /// </summary>
     private void CollectPlans()
     {
-        // Snapshot taken first because _runningTasks cannot be changed while it is being
-        // enumerated.
-        var terminatedTask = _runningTasks.Where(r => r.Key.IsCompleted)
-                                          .ToImmutableList();
-        foreach (var task in terminatedTask)
+        lock (_runningPlans)
         {
-            _runningPlans.Remove(task.Value);
-        }
+            // Snapshot taken first because _runningTasks cannot be changed while it is being
+            // enumerated.
+            var terminatedTask = _runningTasks.Where(r => r.Key.IsCompleted)
+                                              .ToImmutableList();
+            foreach (var task in terminatedTask)
+            {
+                _runningPlans.Remove(task.Value);
+            }
 
-        foreach (var task in terminatedTask)
-        {
-            _runningTasks.Remove(task);
+            foreach (var task in terminatedTask)
+            {
+                _runningTasks.Remove(task);
+            }
         }
     }
 
@@ -291,7 +304,10 @@ public abstract class WorkerBee : BackgroundService, IWorkerBee
     {
         // Counts only unfinished entries, since completed ones can stay in the list until the next
         // CollectPlans.
-        return _runningTasks.Count(t => !t.Key.IsCompleted);
+        lock (_runningPlans)
+        {
+            return _runningTasks.Count(t => !t.Key.IsCompleted);
+        }
     }
 
     /// <summary>
