@@ -32,6 +32,8 @@ public class ServiceJobsTests : IDisposable
         Assert.Equal(QueueState.Completed, report.EnqueuedInstructions.State);
         Assert.Equal(AssignmentState.Accepted, report.EnqueuedInstructions.Assignments.Single().State);
         await _apiary.WaitForAsync(c => c.BeehiveInstanceMetrics.AnyAsync(m => m.ConnectionId == instance.ConnectionId && m.FreePhysicalMemory > 0));
+        await _apiary.WaitForAsync(c => c.BeehiveInstanceMetrics.Where(m => m.ConnectionId == instance.ConnectionId)
+                                          .Select(m => m.PhysicalMemoryUsage).Distinct().CountAsync().ContinueWith(t => t.Result > 1));
         await _apiary.WaitForAsync(c => c.BeehiveInstances.AnyAsync(i => i.ConnectionId == instance.ConnectionId && i.LastHeartBeat > instance.LastHeartBeat));
 
         hub.Kill();

@@ -290,12 +290,13 @@ public sealed class GroundControlConnector : AsyncInitializingService, IAsyncDis
             return;
         // Then prepare to run the task Plan 
         var plan = new BeeTaskPlan(instruction.Instructions, instruction);
-        // Acceptance is sent before the plan is tried. If TryToExecutePlan returns false, no
-        // further message reaches the hub.
+        // Acceptance is sent only once the plan runs. If TryToExecutePlan returns false, no
+        // message reaches the hub.
+        if (!workerBeeInstance.TryToExecutePlan(plan))
+            return;
+        _logger.Information($"{workerBeeType.Name} is executing the requested Plan {plan}");
         await _hubConnection.SendAsync(Constants.GroundControlHubActions.AssignmentAccepted,
                                        new AssignmentAcceptedMessage { QueuedElementId = assignmentMessage.QueuedElementId });
-        if (workerBeeInstance.TryToExecutePlan(plan))
-            _logger.Information($"{workerBeeType.Name} is executing the requested Plan {plan}");
     }
 
     /// <summary>
@@ -379,7 +380,8 @@ public sealed class GroundControlConnector : AsyncInitializingService, IAsyncDis
     public ValueTask DisposeAsync()
     {
         // The process handle is released before the hub connection is disposed. Both are owned by
-        // this instance.
+        // this instance. Stopping the connection raises Closed, which must not reconnect it.
+        _hubConnection.Closed -= OnConnectionLostAsync;
         _currentProcess.Dispose();
         return _hubConnection.DisposeAsync();
     }
