@@ -24,16 +24,20 @@ public class InteractiveJobsTests : IDisposable
     [Fact]
     public async Task ConfigureNewBeeTask_SavesItsParams_AndAsksAgainForAnEmptyOrUsedName()
     {
+        // The first execution date is typed in UTC, as the prompt says, on a machine in another time zone
+        _apiary.ExtraEnvironment["TZ"] = "Asia/Tokyo";
         var output = await _apiary.RunInteractiveAsync(new[] { "n", "3", "n", "", "Harvest" }
-            .Concat(NewDefaults).Concat(new[] { "4", "1.5", "y", "y", "3", "n", "Harvest" })
+            .Concat(NewDefaults.Take(1)).Append("2030-01-02 03:04").Concat(NewDefaults.Skip(2)).Concat(new[] { "4", "1.5", "y", "y", "3", "n", "Harvest" })
             .Concat(NewDefaults).Concat(new[] { "7", "2", "y", "", "Harvest two", "n" }).ToArray());
 
         Assert.Contains("Value is required", output);
         Assert.Contains("A configuration named 'Harvest' already exists for Beehive", output);
+        Assert.Contains("You have typed UTC Date Wed, 02 Jan 2030 03:04:00 GMT", output);
         await using var context = _apiary.Context();
         var stored = await context.Instructions.OrderBy(i => i.Name).ToListAsync();
         Assert.Equal(new[] { "Harvest", "Harvest two" }, stored.Select(i => i.Name));
         Assert.Equal(new[] { 4, 7 }, stored.Select(i => JObject.Parse(i.ExecutionParams!)["Hives"]!.Value<int>()));
+        Assert.Equal(new DateTime(2030, 1, 2, 3, 4, 0), stored[0].FirstExecutionDate);
         Assert.All(stored, i => Assert.Equal(Apiary.HarvestTask, i.Source));
     }
 
@@ -43,7 +47,7 @@ public class InteractiveJobsTests : IDisposable
         var original = await _apiary.AddHarvestAsync("{\"Hives\":4,\"KilosPerHive\":1.5}");
         var lastExecution = new DateTime(2026, 1, 2, 3, 4, 5);
         await using (var seed = _apiary.Context())
-            await seed.Instructions.ExecuteUpdateAsync(setters => setters.SetProperty(i => i.LastExecutionDate, lastExecution));
+            await seed.Instructions.ExecuteUpdateAsync(setters => setters.SetProperty(i => i.LastExecutionDate, lastExecution).SetProperty(i => i.Enabled, false));
 
         var output = await _apiary.RunInteractiveAsync(new[] { "n", "4", "", "", "A description" }
             .Concat(Defaults.Skip(1)).Concat(new[] { "", "y", "y", "3", "y", "", "Harvest copy" })
@@ -55,6 +59,7 @@ public class InteractiveJobsTests : IDisposable
         Assert.Equal("A description", reconfigured.Description);
         Assert.Equal(original.ExecutionParams, reconfigured.ExecutionParams);
         Assert.Equal(lastExecution, reconfigured.LastExecutionDate);
+        Assert.False(reconfigured.Enabled);
         var clone = await context.Instructions.SingleAsync(i => i.Id != original.Id);
         Assert.Equal("Harvest copy", clone.Name);
         Assert.Equal("A description", clone.Description);

@@ -151,9 +151,8 @@ internal static class PromptHelper
 
             if (String.IsNullOrEmpty(dateTimeString))
             {
-                // DateTime.Now.Date is local midnight with Kind Local, so ToLocalTime in the
-                // confirm message leaves it unchanged even though the prompt says UTC.
-                value = DateTime.Now.Date;
+                // Midnight of the current UTC date, as the prompt says UTC.
+                value = DateTime.UtcNow.Date;
             }
             // Answering no restarts the loop, so a date is only returned after the operator
             // confirms it.
@@ -219,16 +218,16 @@ internal static class PromptHelper
             TimeSpan frequency = PromptHelper.GetTimeSpan("Set the Frequency", instructions?.Frequency);
             Console.WriteLine();
 
-            // Enabled and Shareable always default to true here, even when an existing
-            // configuration has them off.
-            Boolean enabled = Prompt.Confirm("Is this BeeTask enabled by default?", defaultValue: true);
+            // Enabled and Shareable default to true for a new configuration; an existing one
+            // keeps its stored values as defaults.
+            Boolean enabled = Prompt.Confirm("Is this BeeTask enabled by default?", defaultValue: instructions?.Enabled ?? true);
             Console.WriteLine();
             InstructionsPriority priority = Prompt.Select<InstructionsPriority>("Select BeeTask Priority", defaultValue: instructions?.Priority ?? InstructionsPriority.Normal);
             Console.WriteLine();
             // Zero means no concurrency limit, as the prompt text states.
             Int32 concurrency = Prompt.Input<Int32>("Set the max BeeTask concurrency. Use 0 to indicate Infinite Concurrency", defaultValue: instructions?.MaxConcurrency ?? 1);
             Console.WriteLine();
-            Boolean shareable = Prompt.Confirm("Is this BeeTask shareable across multiple beehive?", defaultValue: true);
+            Boolean shareable = Prompt.Confirm("Is this BeeTask shareable across multiple beehive?", defaultValue: instructions?.Shareable ?? true);
             Console.WriteLine();
 
             // Rebuilding from the previous round's instructions keeps Id, BeehiveId and params

@@ -298,10 +298,10 @@ public class InteractiveBee : WorkerBee
                 if (Prompt.Confirm("Do you want to adjust configuration?", false))
                 {
                     Console.WriteLine();
-                    // If the operator cancels this prompt, ConfigureInstructions may give back
-                    // null, and that null goes straight into the retry upsert. The renamed value
-                    // is also not checked against the unique-name rule a second time.
-                    instructions = _promptService.ConfigureInstructions(beeTaskType, instructions);
+                    // If ConfigureInstructions gives back null, the unadjusted configuration is
+                    // retried. The renamed value is not checked against the unique-name rule a
+                    // second time.
+                    instructions = _promptService.ConfigureInstructions(beeTaskType, instructions) ?? instructions;
                 }
 
                 await repository.UpsertAsync(instructions);

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.Reflection;
 using AutoMapper;
 using Newtonsoft.Json;
@@ -87,8 +88,8 @@ public class PromptService
             Console.WriteLine();
             var frequency = GetTimeSpan("Set the Frequency", instructions?.Frequency);
             Console.WriteLine();
-            // This always defaults to true, even when an existing BeeTask is disabled.
-            var enabled = Prompt.Confirm("Is this BeeTask enabled by default?", true);
+            // A new BeeTask defaults to enabled; an existing one keeps its stored value as default.
+            var enabled = Prompt.Confirm("Is this BeeTask enabled by default?", instructions?.Enabled ?? true);
             Console.WriteLine();
             var priority = Prompt.Select<InstructionsPriority>("Select BeeTask Priority", defaultValue: instructions?.Priority ?? InstructionsPriority.Normal);
             Console.WriteLine();
@@ -366,9 +367,9 @@ public class PromptService
             );
             
             Console.WriteLine();
-            // Parsing uses the current culture. DateTime.MinValue counts as invalid, so it can act
-            // as the "not set" marker.
-            completed = string.IsNullOrEmpty(dateString) || (DateTime.TryParse(dateString, out actualDateTime) && actualDateTime > DateTime.MinValue);
+            // Parsing uses the current culture and reads the value as UTC, as the prompt says.
+            // DateTime.MinValue counts as invalid, so it can act as the "not set" marker.
+            completed = string.IsNullOrEmpty(dateString) || (DateTime.TryParse(dateString, CultureInfo.CurrentCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out actualDateTime) && actualDateTime > DateTime.MinValue);
             if (completed is false)
             {
                 Console.WriteLine($"Prompted string {dateString} could not been parsed to a valid DateTime");
@@ -378,8 +379,8 @@ public class PromptService
 
             if (string.IsNullOrEmpty(dateString))
             {
-                // A blank answer yields midnight of the current local date.
-                actualDateTime = DateTime.Now.Date;
+                // A blank answer yields midnight of the current UTC date.
+                actualDateTime = DateTime.UtcNow.Date;
             }
             
             // Answering no restarts the prompt, with the original defaultValue offered again.

@@ -132,11 +132,11 @@ public class InteractiveBee : WorkerBee
         if (storage is not null)
         {
             foreach (var q in storage.Queue) q.ExecutionParams = instructions.ExecutionParams;
-            Mapper.Map(instructions).Over(storage);
-            // The stored LastExecutionDate is copied back onto the edited object after mapping, so
-            // the caller's copy ends up holding the database value rather than the one the prompts
-            // carried.
+            // The stored LastExecutionDate is copied onto the edited object before mapping, so the
+            // stored value is kept and the caller's copy ends up holding the database value rather
+            // than the one the prompts carried.
             instructions.LastExecutionDate = storage.LastExecutionDate;
+            Mapper.Map(instructions).Over(storage);
             ctx.Entry(storage).State = EntityState.Modified;
         }
         else

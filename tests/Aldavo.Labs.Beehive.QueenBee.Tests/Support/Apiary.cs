@@ -23,6 +23,11 @@ public sealed class Apiary : IDisposable
 
     public string DatabaseFile { get; } = Path.Combine(Path.GetTempPath(), $"apiary-{Guid.NewGuid():N}.db");
 
+    /// <summary>
+    /// Environment variables set for the processes started after
+    /// </summary>
+    public Dictionary<string, string> ExtraEnvironment { get; } = new();
+
     public static string ExampleDirectory => Path.Combine(Root, "example", "Beehive.Example", "bin", Configuration, "net10.0");
 
     public Apiary()
@@ -158,6 +163,8 @@ public sealed class Apiary : IDisposable
         };
         info.Environment["BEEHIVE_APIARY_CONNECTION_STRING"] = string.Empty;
         info.Environment["BEEHIVE_SQLITE_FILE"] = DatabaseFile;
+        foreach (var (name, value) in ExtraEnvironment)
+            info.Environment[name] = value;
         var output = new StringBuilder();
         var process = new Process { StartInfo = info };
         process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
