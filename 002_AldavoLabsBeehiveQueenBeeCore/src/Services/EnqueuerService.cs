@@ -280,19 +280,18 @@ public class EnqueuerService : AsyncInitializingService
                 ? dbContext.Beehives.Where(b => b.Assembly == _beehiveService.Assembly && b.Version == _beehiveService.Version)
                 : dbContext.Beehives.Where(b => b.Id == _beehiveService.Id);
 
+            // The filters sit in the projection itself, since a query that projects ignores Include.
             var availableBeehives = eligibleBeehives
                 .Where(b => b.LastHeartBeat > _synchronizedClock.ActiveBeehiveHeartBeatThreshold)
-                .Include(b => b.Assignments.Where(a =>
-                    !a.QueuedElement.IsAborted &&
-                     a.QueuedElement.State != QueueState.Completed &&
-                     a.State != AssignmentState.Rejected &&
-                     a.State != AssignmentState.Revoked))
-                .Include(b => b.Metrics.OrderByDescending(m => m.DateTime).Take(1))
                 .Select(b => new
                 {
                     b.Id,
-                    ActiveAssignmentsCount = b.Assignments.Count,
-                    CpuLoad = b.Metrics.FirstOrDefault() != null ? b.Metrics.FirstOrDefault()!.CpuUsage : (double?)null
+                    ActiveAssignmentsCount = b.Assignments.Count(a =>
+                        !a.QueuedElement.IsAborted &&
+                         a.QueuedElement.State != QueueState.Completed &&
+                         a.State != AssignmentState.Rejected &&
+                         a.State != AssignmentState.Revoked),
+                    CpuLoad = b.Metrics.OrderByDescending(m => m.DateTime).Select(m => (double?)m.CpuUsage).FirstOrDefault()
                 });
 
             var availableBeehivesList = await availableBeehives.ToListAsync();
@@ -402,10 +401,11 @@ public class EnqueuerService : AsyncInitializingService
             return utcNow;
 
         // Whole periods since FirstExecutionDate, plus one, give the next slot on the grid.
-        // Example: first at 10:00, frequency 1h, now 12:30 gives 2.5 periods, truncated to 2, plus
-        // one is 3, so the next run is 13:00.
+        // Example: first at 10:00, frequency 1h, now 12:30 gives 2.5 periods, rounded down to 2,
+        // plus one is 3, so the next run is 13:00. A first date half a period ahead gives -0.5,
+        // rounded down to -1, plus one is 0, so the first date itself is the next slot.
         var totalTicks            = (utcNow - instructions.FirstExecutionDate).TotalSeconds;
-        var totalFrequencyCounter = (long)(totalTicks / instructions.Frequency.TotalSeconds) + 1;
+        var totalFrequencyCounter = (long)Math.Floor(totalTicks / instructions.Frequency.TotalSeconds) + 1;
         var nextExecutionDate     = instructions.FirstExecutionDate + TimeSpan.FromSeconds(instructions.Frequency.TotalSeconds * totalFrequencyCounter);
 
         // When FirstExecutionDate is still in the future the elapsed time is negative and the
