@@ -135,7 +135,7 @@ public class PromptService
             return default;
         }
         
-        (dynamic jobParams, Type gType) = jobData.Value;
+        (dynamic jobParams, Type paramsType) = jobData.Value;
 
         // Here completed means "the params still need prompting". It is always true for a new
         // task, since there is nothing stored to show.
@@ -148,7 +148,7 @@ public class PromptService
                 // defaults. The result is mapped onto the fresh instance from
                 // GetJobParamsInstanceAndType rather than used directly, so the dynamic jobParams
                 // keeps that instance as its target.
-                var jobParamFromInstruction = JsonConvert.DeserializeObject(instructions.ExecutionParams ?? "{}", gType)!;
+                var jobParamFromInstruction = JsonConvert.DeserializeObject(instructions.ExecutionParams ?? "{}", paramsType)!;
                 jobParams = _mapper.Map(jobParamFromInstruction, jobParams)!;
                 Console.WriteLine("ExecutionParams Found:");
                 Console.WriteLine(JsonConvert.SerializeObject(jobParams, Formatting.Indented));
@@ -194,21 +194,21 @@ public class PromptService
                };
     }
     
-    private static (object JobParams, Type GType)? GetJobParamsInstanceAndType(Type beeTaskType)
+    private static (object JobParams, Type ParamsType)? GetJobParamsInstanceAndType(Type beeTaskType)
     {
         // TParams is read only from the first generic argument of the direct base type. A BeeTask
         // that derives through an intermediate class gets that class's arguments, or none.
-        var gType = beeTaskType.BaseType?.GetGenericArguments().FirstOrDefault();
-        // The pattern also fails when gType is null. Activator.CreateInstance below needs a
+        var paramsType = beeTaskType.BaseType?.GetGenericArguments().FirstOrDefault();
+        // The pattern also fails when paramsType is null. Activator.CreateInstance below needs a
         // concrete class with a public parameterless constructor.
-        if (gType is not { IsClass: true, IsAbstract: false })
+        if (paramsType is not { IsClass: true, IsAbstract: false })
         {
             Console.WriteLine($"Check that BeeTask {beeTaskType.FullName} is extending the base BeeTask<TParams> abstract class.{Environment.NewLine}Pay attention that TParams Generic Argument must a valid non Abstract Class");
             Console.WriteLine();
             return default;
         }
 
-        var instance = Activator.CreateInstance(gType);
+        var instance = Activator.CreateInstance(paramsType);
         if (instance is null)
         {
             Console.WriteLine("Invalid TOption params instance has been instantiated");
@@ -216,7 +216,7 @@ public class PromptService
             return default;
         }
 
-        return (instance, gType);
+        return (instance, paramsType);
     }
 
     public static IWorkerBee? SelectAndInstantiateWorkerBee(IServiceProvider serviceProvider)
