@@ -117,7 +117,7 @@ namespace Aldavo.Labs.Beehive.QueenBee
                     configure.AddSerilog(BeehiveLogger.CreateLogger(new BeehiveLoggerOptions
                     {
                         Assembly = BeehiveIdentity.Assembly,
-                        LoggerName = "_Global",
+                        LoggerName = BeehiveLogger.GlobalLoggerName,
                         CurrentRun = BeehiveCurrentRun,
                         ConnectionString = BeehiveDatabase.ConnectionString
                     })));

@@ -73,7 +73,7 @@ public abstract partial class BeeTask<TParams> : IBeeTask where TParams : new()
         Logger = serviceProvider
                .GetRequiredService<BeehiveLoggerProvider>()
                .CreateLogger(GetType(), taskPlan.Instructions.Name)
-               .ForContext("QueuedElementId", _taskPlan.QueuedElement.Id);
+               .ForContext(BeehiveLogger.QueuedElementIdField, _taskPlan.QueuedElement.Id);
         
         // Runs last so Logger already exists for the validation errors; invalid or
         // undeserializable params throw here, so a task instance never exists with bad Params.

@@ -1,5 +1,6 @@
 using Microsoft.Extensions.Hosting;
 using Aldavo.Labs.Beehive.ApiaryEntities.Entities;
+using Aldavo.Labs.Beehive.QueenBee.Core;
 using Aldavo.Labs.Beehive.QueenBee.Interfaces;
 using Aldavo.Labs.Beehive.QueenBee.Logger;
 
@@ -14,12 +15,12 @@ public abstract class TirelessWorkerBee : WorkerBee, ITirelessWorkerBee
     /// <summary>
     ///     Minimum value allowed for ActionTick
     /// </summary>
-    public static readonly TimeSpan MinimumTick = TimeSpan.FromSeconds(10);
+    public static readonly TimeSpan MinimumTick = BeehiveEnvironment.TirelessWorkerBeeMinimumTick;
     
     /// <summary>
     ///     Default Value for ActionTick
     /// </summary>
-    public static readonly TimeSpan DefaultTick = TimeSpan.FromSeconds(30);
+    public static readonly TimeSpan DefaultTick = BeehiveEnvironment.TirelessWorkerBeeDefaultTick;
 
     /// <summary>
     /// Holds the running tick so the loop can skip a new tick while the previous one is still

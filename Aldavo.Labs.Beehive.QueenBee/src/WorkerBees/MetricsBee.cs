@@ -22,11 +22,11 @@ namespace Aldavo.Labs.Beehive.QueenBee.WorkerBees;
 public class MetricsBee : TirelessWorkerBee
 {
     /// <summary>
-    /// Passes a ten-second interval to the base, so one metric row and one heartbeat update are
-    /// written per tick.
+    /// Passes the ten-second heartbeat tick to the base, so one metric row and one heartbeat update
+    /// are written per tick.
     /// </summary>
     public MetricsBee(IServiceProvider globalProvider) :
-        base(globalProvider, TimeSpan.FromSeconds(10)) { }
+        base(globalProvider, BeehiveEnvironment.HeartBeatTick) { }
 
     protected override async Task OnTickAsync(CancellationToken cancellationToken = default)
     {

@@ -18,7 +18,7 @@ public class ConnectionIdEnricher : ILogEventEnricher
             return;
         }
 
-        var property = propertyFactory.CreateProperty("ConnectionId", _groundControlConnector.ConnectionId);
+        var property = propertyFactory.CreateProperty(BeehiveLogger.ConnectionIdField, _groundControlConnector.ConnectionId);
         // AddOrUpdate replaces any ConnectionId already on the event.
         logEvent.AddOrUpdateProperty(property);
     }

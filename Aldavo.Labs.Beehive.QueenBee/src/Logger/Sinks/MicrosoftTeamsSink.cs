@@ -55,12 +55,11 @@ public class MicrosoftTeamsSink : IBatchedLogEventSink
                 section
                     .SetActivityTitle($"[{logEvent.Level}] {logEvent.RenderMessage()}")
                     .SetActivitySubTitle($"Occurred at {logEvent.Timestamp}");
-                // These literal names must match BeehiveLogger.SourceContextField and PhaseField.
                 // Facts are added only for properties the event carries.
-                if (logEvent.Properties.TryGetValue("SourceContext", out var source))
-                    section.AddFact(fact => fact.Set("SourceContext", source.ToString()));
-                if (logEvent.Properties.TryGetValue("Phase", out var phase))
-                    section.AddFact(fact => fact.Set("Phase", phase.ToString()));
+                if (logEvent.Properties.TryGetValue(BeehiveLogger.SourceContextField, out var source))
+                    section.AddFact(fact => fact.Set(BeehiveLogger.SourceContextField, source.ToString()));
+                if (logEvent.Properties.TryGetValue(BeehiveLogger.PhaseField, out var phase))
+                    section.AddFact(fact => fact.Set(BeehiveLogger.PhaseField, phase.ToString()));
             });
             // The exception sections follow the event's own section, one section for each level of
             // the inner-exception chain.
