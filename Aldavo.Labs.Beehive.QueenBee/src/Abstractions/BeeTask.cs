@@ -345,7 +345,7 @@ public abstract partial class BeeTask<TParams> : IBeeTask where TParams : new()
             await _apiaryContext.SaveChangesAsync();
         }
 
-        if (_report == null!)
+        if (_report == null)
         {
             Logger.Warning("A valid report could not be found. Aborting report finalization");
             return;

@@ -19,11 +19,11 @@ public abstract class WorkerBee : BackgroundService, IWorkerBee
 
     private bool _isDisposed;
     private readonly IServiceScope _serviceScope;
-    private readonly DateTime _wakeUpTime = DateTime.Now;
     /// <summary>
     /// Captured once at construction, so the lifetime logged on dispose runs from object creation,
     /// not from StartAsync.
     /// </summary>
+    private readonly DateTime _wakeUpTime = DateTime.Now;
     private readonly HashSet<BeeTaskPlan> _runningPlans = new();
     /// <summary>
     /// Pairs each background task with its plan so finished tasks can be matched back and their

@@ -134,7 +134,7 @@ public static class BeehiveLogger
         var loggerName = options.LoggerName ?? GlobalLoggerName; // By default, put the global name
 
         // Silence
-        configuration.Filter.ByExcluding(@event => Silence && (int)@event.Level < (int)LogEventLevel.Error);
+        configuration.Filter.ByExcluding(@event => Silence && @event.Level < LogEventLevel.Error);
 
         // Default enrichers
         configuration.Enrich.FromLogContext();
